@@ -1,0 +1,6 @@
+/// <summary>The side a player plays on.</summary>
+public enum WatchoutRole
+{
+    Hider,
+    Hunter
+}
