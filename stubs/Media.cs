@@ -16,40 +16,21 @@ public class AudioClip : Object
 
 public class AudioSource : Behaviour
 {
-    public AudioClip clip;
-    public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
+    public float pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
     public bool loop, playOnAwake = true;
     public AudioRolloffMode rolloffMode;
-    float _end = -1f; // time the played clip ends; -1 when stopped
-    public bool isPlaying => _end >= 0f && (loop || Time.time < _end);
-    public void Play() { if (clip == null) return; Sound(clip); _end = Time.time + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)); }
-    public void Stop() => _end = -1f;
     public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => Sound(clip);
     public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) => Sound(clip);
     static void Sound(AudioClip c) { if (c != null) EngineHost.Print("sound " + c.name); }
 }
 
-public class Light : Behaviour { public LightType type = LightType.Point; public Color color = Color.white; public float intensity = 1f, range = 10f, spotAngle = 30f; }
+public class Light : Behaviour { public LightType type = LightType.Point; }
 
-public class Camera : Behaviour
-{
-    public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
-    public static Camera main
-    {
-        get
-        {
-            Camera[] all = Array.FindAll(FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID), c => c.isActiveAndEnabled);
-            return Array.Find(all, c => c.tag == "MainCamera") ?? (all.Length > 0 ? all[0] : null);
-        }
-    }
-}
+public class Camera : Behaviour { }
 
 public class ParticleSystem : Component
 {
-    public bool isPlaying;
-    public void Play(bool withChildren = true) => Set(true, withChildren);
-    public void Stop(bool withChildren = true) => Set(false, withChildren);
-    void Set(bool on, bool all) { foreach (var p in all ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }) p.isPlaying = on; }
+    public void Play(bool withChildren = true) { }
 }
 
 public class Texture : Object { public int width, height; }
@@ -77,8 +58,6 @@ public class AnimationCurve
         this.keys = (Keyframe[])(keys ?? new Keyframe[0]).Clone();
         Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time));
     }
-    public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-        new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     // Linear between keys, clamped at both ends.
     public float Evaluate(float t)
     {
@@ -93,7 +72,6 @@ public class AnimationCurve
 
 public class AnimationClip : Object
 {
-    public bool legacy;
     readonly List<(string path, string prop, AnimationCurve curve)> _curves = new List<(string, string, AnimationCurve)>();
     public float length
     {

@@ -76,25 +76,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        [SerializeField] string m_Text = "";
-        // Optional: the text that shows the typed value, and the hint shown while it is empty.
-        public TMP_Text textComponent;
-        public Graphic placeholder;
-        public UnityEvent<string> onValueChanged = new UnityEvent<string>();
-        public UnityEvent<string> onEndEdit = new UnityEvent<string>();
-        public string text
-        {
-            get => m_Text;
-            set
-            {
-                value ??= "";
-                if (textComponent != null) textComponent.text = value;
-                if (placeholder != null) placeholder.enabled = value.Length == 0;
-                if (value == m_Text) return;
-                m_Text = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public string text = "";
     }
 
     // The "screen": after each frame, prints each visible text that appeared or changed, and each that vanished.
