@@ -225,11 +225,17 @@ public static class WatchoutFloodlightNet
     reader.ReadValueSafe(out byte kind);
     reader.ReadValueSafe(out float yaw);
     reader.ReadValueSafe(out float pitch);
-    Apply(key, id, kind, yaw, pitch);
 
+    // The host's broadcasts come back to it; it has applied them already.
     NetworkManager nm = NetworkManager.Singleton;
-    if (nm != null && nm.IsServer &&
-        sender != nm.LocalClientId)
+    bool host = nm != null && nm.IsServer;
+    if (host && sender == nm.LocalClientId)
+    {
+      return;
+    }
+
+    Apply(key, id, kind, yaw, pitch);
+    if (host)
     {
       Send(key, id, kind, yaw, pitch, 0ul, true);
     }

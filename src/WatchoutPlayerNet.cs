@@ -930,6 +930,14 @@ public static class WatchoutPlayerNet
     }
   }
 
+  // The host's broadcasts come back to it; it has applied them already.
+  private static bool IsEcho(ulong sender)
+  {
+    NetworkManager nm = NetworkManager.Singleton;
+    return nm != null && nm.IsServer &&
+        sender == nm.LocalClientId;
+  }
+
   private static void OnPose(ulong sender,
       FastBufferReader reader)
   {
@@ -945,7 +953,7 @@ public static class WatchoutPlayerNet
         ? WatchoutRole.Hunter
         : WatchoutRole.Hider;
 
-    if (playerId != LocalPlayerId())
+    if (playerId != LocalPlayerId() && !IsEcho(sender))
     {
       ApplyPose(playerId, role,
           new Vector3(x, y, z),
@@ -988,7 +996,7 @@ public static class WatchoutPlayerNet
         ? WatchoutRole.Hunter
         : WatchoutRole.Hider;
 
-    if (playerId != LocalPlayerId())
+    if (playerId != LocalPlayerId() && !IsEcho(sender))
     {
       ApplyJump(playerId, role, kind);
     }
@@ -1041,7 +1049,7 @@ public static class WatchoutPlayerNet
         ? WatchoutRole.Hunter
         : WatchoutRole.Hider;
 
-    if (playerId != LocalPlayerId())
+    if (playerId != LocalPlayerId() && !IsEcho(sender))
     {
       ApplyFire(playerId, role,
           origin, direction);
@@ -1082,7 +1090,7 @@ public static class WatchoutPlayerNet
         : WatchoutRole.Hider;
     bool on = onByte == 1;
 
-    if (playerId != LocalPlayerId())
+    if (playerId != LocalPlayerId() && !IsEcho(sender))
     {
       ApplyFlashlight(playerId, role, on);
     }
@@ -1117,7 +1125,10 @@ public static class WatchoutPlayerNet
     WatchoutRole role = roleByte == 1
         ? WatchoutRole.Hunter
         : WatchoutRole.Hider;
-    ApplyHealth(playerId, role, health);
+    if (!IsEcho(sender))
+    {
+      ApplyHealth(playerId, role, health);
+    }
 
     NetworkManager nm = NetworkManager.Singleton;
     if (nm != null && nm.IsServer &&

@@ -42,11 +42,14 @@ public abstract class Harness : IDisposable
     {
         ExampleScenes.Register(solo);
         EngineHost.Start(scene);
+        Run(0.02f);
     }
 
     protected static string Scene => SceneManager.GetActiveScene().name;
     protected bool Saw(string line) { lock (Lines) return Lines.Contains(line); }
     protected int Count(string line) { lock (Lines) return Lines.Count(l => l == line); }
+    protected bool Shown(string text) { lock (Lines) return Lines.Any(l => l.StartsWith("screen ") && l.EndsWith(": " + text)); }
+    protected string Last(string prefix) { lock (Lines) return Lines.LastOrDefault(l => l.StartsWith(prefix)); }
     protected static void Run(float seconds) => EngineHost.Run(seconds);
     protected static void Until(Func<bool> condition, float seconds = 5f) => Assert.True(EngineHost.RunUntil(condition, seconds));
 
@@ -98,14 +101,14 @@ public abstract class Harness : IDisposable
         return Net.GetComponent<UnityTransport>().ConnectionData.Port;
     }
 
-    // Another machine: a client NetworkManager beside this process's own, recording what it hears.
+    // Another machine: a NetworkManager beside this process's own (a client, or the host for port 0), recording what it hears.
     protected NetworkManager Peer(ushort port, params string[] hear)
     {
         var go = new GameObject("Peer");
         go.AddComponent<UnityTransport>().SetConnectionData("127.0.0.1", port);
         var peer = go.AddComponent<NetworkManager>();
         UnityEngine.Object.DontDestroyOnLoad(go);
-        Assert.True(peer.StartClient());
+        Assert.True(port == 0 ? peer.StartHost() : peer.StartClient());
         foreach (string h in hear)
         {
             string[] part = h.Split(' ');
@@ -134,7 +137,7 @@ public abstract class Harness : IDisposable
             else if (v is byte b) w.WriteValueSafe(b);
             else if (v is int i) w.WriteValueSafe(i);
             else w.WriteValueSafe(Convert.ToSingle(v));
-        peer.CustomMessagingManager.SendNamedMessage(name, NetworkManager.ServerClientId, w);
+        peer.CustomMessagingManager.SendNamedMessage(name, peer.IsServer ? 1UL : NetworkManager.ServerClientId, w);
     }
 
     protected bool Got(string prefix) => Heard.Any(h => h.StartsWith(prefix));
