@@ -82,7 +82,9 @@ public static class ExampleScenes
         Box("Goal", new Vector3(0f, 1f, 2f), new Vector3(2f, 2f, 1f), true).AddComponent<WatchoutHiderGoal>();
         Box("AmmoBox", new Vector3(3f, 0.5f, -5f), Vector3.one, true).AddComponent<WatchoutAmmoBox>();
 
-        GameObject flood = Box("Floodlight", new Vector3(-2.5f, 1.25f, -5f), new Vector3(1f, 2.5f, 1f), false);
+        // Behind the hunters' spawn slots, facing the field: a turn away for either of two hunters.
+        GameObject flood = Box("Floodlight", new Vector3(0.8f, 1.25f, -7.5f), new Vector3(2.4f, 2.5f, 1f), false);
+        flood.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         GameObject top = Child(flood, "Top", new Vector3(0f, 1.25f, 0f));
         foreach (float x in new[] { -0.3f, 0.3f })
             Child(top, "Lamp", new Vector3(x, 0.2f, 0.2f)).AddComponent<Light>().type = LightType.Spot;

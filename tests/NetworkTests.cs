@@ -124,13 +124,13 @@ public class NetworkTests : Harness
         var light = Object.FindFirstObjectByType<WatchoutFloodlight>();
         Transform top = light.transform.Find("Top");
         float Yaw() => Mathf.DeltaAngle(0f, top.localEulerAngles.y);
-        Mouse(-45, 0);
+        Mouse(90, 0);
         Press(KeyCode.E);
         Assert.True(light.IsControlled);
         Mouse(10, -5);
         Assert.Equal(20f, Yaw(), 1);
         Assert.Equal(10f, Mathf.DeltaAngle(0f, top.Find("FloodlightAim").localEulerAngles.x), 1);
-        Assert.Equal(-90f, Mathf.DeltaAngle(0f, Me.transform.eulerAngles.y), 1);
+        Assert.Equal(180f, Mathf.Abs(Mathf.DeltaAngle(0f, Me.transform.eulerAngles.y)), 1);
         Mouse(200, -50);
         Assert.Equal(120f, Yaw(), 1);
         Assert.Equal(40f, Mathf.DeltaAngle(0f, top.Find("FloodlightAim").localEulerAngles.x), 1);
