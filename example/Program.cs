@@ -75,7 +75,6 @@ public static class Program
                 default: Console.WriteLine("unknown command: " + command); break;
             }
         }
-        EngineHost.Reset();
     }
 
     private static T Find<T>(string name) where T : Component =>
