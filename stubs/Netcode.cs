@@ -54,9 +54,7 @@ namespace Unity.Netcode
             b.CopyTo(Take(b.Length));
         }
         public void WriteValueSafe(byte v) => Take(1)[0] = v;
-        public void WriteValueSafe(bool v) => Take(1)[0] = (byte)(v ? 1 : 0);
         public void WriteValueSafe(int v) => BinaryPrimitives.WriteInt32LittleEndian(Take(4), v);
-        public void WriteValueSafe(ulong v) => BinaryPrimitives.WriteUInt64LittleEndian(Take(8), v);
         public void WriteValueSafe(float v) => BinaryPrimitives.WriteSingleLittleEndian(Take(4), v);
         internal byte[] ToArray() => _buf.AsSpan(0, _len).ToArray();
         public void Dispose() { }
@@ -76,9 +74,7 @@ namespace Unity.Netcode
 
         public void ReadValueSafe(out string v) { ReadValueSafe(out int n); v = Encoding.UTF8.GetString(Take(n)); }
         public void ReadValueSafe(out byte v) => v = Take(1)[0];
-        public void ReadValueSafe(out bool v) => v = Take(1)[0] != 0;
         public void ReadValueSafe(out int v) => v = BinaryPrimitives.ReadInt32LittleEndian(Take(4));
-        public void ReadValueSafe(out ulong v) => v = BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
         public void ReadValueSafe(out float v) => v = BinaryPrimitives.ReadSingleLittleEndian(Take(4));
         public void Dispose() { }
     }
