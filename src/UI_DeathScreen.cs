@@ -74,6 +74,8 @@ public class UI_DeathScreen : MonoBehaviour
         // canvas.
         if (_instance != null && _instance != this) { Destroy(this); return; }
         _instance = this;
+        // Show before activation already built and showed the overlay; keep it as it is.
+        if (_root != null) return;
         Build();
         // Starts hidden, so a copy placed in the scene stays invisible until Show.
         SetShown(false);

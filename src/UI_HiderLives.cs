@@ -60,7 +60,8 @@ public class UI_HiderLives : MonoBehaviour
     {
         if (_instance != null && _instance != this) { Destroy(this); return; }
         _instance = this;
-        Build();
+        // SetCount before activation already built the pips.
+        if (_pips.Length == 0) Build();
     }
 
     private void OnDestroy()

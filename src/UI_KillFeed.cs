@@ -53,7 +53,8 @@ public class UI_KillFeed : MonoBehaviour
     {
         if (_instance != null && _instance != this) { Destroy(this); return; }
         _instance = this;
-        Build();
+        // A row added before activation already built the feed.
+        if (_root == null) Build();
     }
 
     private void OnDestroy()

@@ -62,6 +62,8 @@ public abstract class UI_WinBanner : MonoBehaviour
             return;
         }
         Instances[GetType()] = this;
+        // Present before activation already built and showed the banner.
+        if (_root != null) return;
         Build();
         _root.SetActive(false);
     }

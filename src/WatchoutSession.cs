@@ -428,7 +428,7 @@ public static class WatchoutSession
         session.SessionPropertiesChanged += OnChanged;
         session.RemovedFromSession += OnEnded;
         session.Deleted += OnEnded;
-        Changed?.Invoke();
+        OnChanged();
     }
 
     private static void Unbind(ISession session)

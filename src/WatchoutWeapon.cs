@@ -159,7 +159,7 @@ public class WatchoutWeapon : WatchoutItem
 			ConsumeShot();
 			WatchoutPlayerNet.ReportFire(user, origin, direction);
 		}
-		FireProjectile(user, origin, direction, true);
+		FireProjectile(user, origin, direction, user != null && user.IsLocalAvatar);
 	}
 
 	/// <summary>

@@ -79,18 +79,49 @@ public class LobbyTests : Harness
         Assert.Equal(0, changes);
     }
 
-    [Fact]
-    public void TwoPlayersJoinReadyUpAndStartTogether()
+    // A second player: the example in its own process, on the same rooms folder, recording what it prints.
+    Process Hal(List<string> said)
     {
         var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" MainMenu")
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         start.Environment["PLAYERPREFS_FILE"] = Path.Combine(Dir, "hal.json");
+        Process hal = Process.Start(start);
+        hal.OutputDataReceived += (_, e) => { if (e.Data != null) lock (said) said.Add(e.Data); };
+        hal.BeginOutputReadLine();
+        return hal;
+    }
+
+    [Fact]
+    public void JoiningAfterTheStartLandsInTheGame()
+    {
+        Start("MainMenu");
+        Type("name", "Tom");
+        Click("Create");
+        string code = WatchoutSession.Current.Code;
+        Click("Start");
+        Until(() => Scene == "Game");
         var said = new List<string>();
-        using var hal = Process.Start(start);
+        using var hal = Hal(said);
         try
         {
-            hal.OutputDataReceived += (_, e) => { if (e.Data != null) lock (said) said.Add(e.Data); };
-            hal.BeginOutputReadLine();
+            hal.StandardInput.WriteLine($"type name Hal\ntype code {code}\nclick Join");
+            hal.StandardInput.Flush();
+            Assert.True(EngineHost.RunUntil(() => { lock (said) return said.Contains("screen GameUI/HiderRespawns/Label: Respawns"); }, 30));
+        }
+        finally
+        {
+            hal.Kill(true);
+            hal.WaitForExit();
+        }
+    }
+
+    [Fact]
+    public void TwoPlayersJoinReadyUpAndStartTogether()
+    {
+        var said = new List<string>();
+        using var hal = Hal(said);
+        try
+        {
             void Tell(string commands) { hal.StandardInput.WriteLine(commands); hal.StandardInput.Flush(); }
             int mark = 0;
             bool HalSays(string line) { lock (said) return said.Skip(mark).Contains(line); }

@@ -63,6 +63,36 @@ public class NetworkTests : Harness
         Run(0.5f);
         Assert.Equal(100f, Me.Health);
         Assert.Equal(1, Count("sound shot"));
+        // A remote hunter's own weapon, used here, facing this hider from 3 m: heard, but hurts nobody.
+        Send(peer, P + "pose", "h3", (byte)1, 0f, 0f, 2f, 0f, 0f);
+        Until(() => Avatar("h3").transform.position.z == 2f);
+        Assert.True(Avatar("h3").ActiveWeapon.TryUse(Avatar("h3"), true, true));
+        Run(0.5f);
+        Assert.Equal(100f, Me.Health);
+        Assert.Equal(2, Count("sound shot"));
+    }
+
+    [Fact]
+    public void OverlaysAskedForWhileTheirCanvasSleepsAreBuiltOnce()
+    {
+        Start("Game", "hunter");
+        GameObject ui = GameObject.Find("GameUI");
+        ui.SetActive(false);
+        Object.Destroy(ui.GetComponent<UI_HiderLives>());
+        Object.Destroy(ui.transform.Find("HiderRespawns").gameObject);
+        Run(0.02f);
+        UI_DeathScreen.Show();
+        UI_HiderLives.SetCount(3);
+        UI_KillFeed.Push("Ann", WatchoutRole.Hunter, "Bob", WatchoutRole.Hider, null);
+        UI_HunterWin.Show(5f);
+        ui.SetActive(true);
+        UI_DeathScreen.Hide();
+        Run(0.02f);
+        foreach (string root in new[] { "DeathScreen", "HiderRespawns", "KillFeed", "HunterWin" })
+            Assert.Single(ui.transform.Cast<Transform>(), t => t.name == root);
+        Assert.False(ui.transform.Find("DeathScreen").gameObject.activeSelf);
+        Assert.Equal("screen GameUI/HiderRespawns/Label: 3", Last("screen GameUI/HiderRespawns/Label: "));
+        Assert.True(Shown("Hunters win"));
     }
 
     [Fact]
