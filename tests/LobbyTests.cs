@@ -106,7 +106,7 @@ public class LobbyTests : Harness
         {
             hal.StandardInput.WriteLine($"type name Hal\ntype code {code}\nclick Join");
             hal.StandardInput.Flush();
-            Assert.True(EngineHost.RunUntil(() => { lock (said) return said.Contains("screen GameUI/HiderRespawns/Label: Respawns"); }, 30));
+            Until(() => { lock (said) return said.Contains("screen GameUI/HiderRespawns/Label: Respawns"); }, 30);
         }
         finally
         {
