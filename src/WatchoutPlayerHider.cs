@@ -1,5 +1,3 @@
-using UnityEngine;
-
 /// <summary>
 /// Empty marker type; the weapon only deals damage when the hit player is of this type.
 /// </summary>

@@ -1,5 +1,3 @@
-using UnityEngine;
-
 /// <summary>
 /// Empty marker type; only shots from a user of this type cause damage.
 /// </summary>

@@ -1,16 +1,11 @@
 using System;
 using System.Text;
 using System.Threading.Tasks;
-using TMPro;
-using Unity.Netcode;
-using Unity.Netcode.Transports.UTP;
 using Unity.Services.Authentication;
 using Unity.Services.Core;
 using Unity.Services.Multiplayer;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using IReadOnlyPlayer = Unity.Services.Multiplayer.IReadOnlyPlayer;
 
 /// <summary>The Session (Lobby v2) link: anonymous sign-in, one shared private room, and
 /// relay networking brought up as a side effect.</summary>
