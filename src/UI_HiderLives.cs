@@ -109,8 +109,8 @@ public class UI_HiderLives : MonoBehaviour
         numberRect.anchoredPosition = new Vector2(-12, -7);
         numberRect.sizeDelta = new Vector2(48, 28);
 
-        // Must match MaxLabel's 10. Apply clamps to this many pips.
-        int count = 10;
+        // Apply clamps to this many pips.
+        int count = WatchoutPlayerNet.MaxHiderRespawns;
         _pips = new RawImage[count];
         float x = 12f;
         for (int i = 0; i < count; i++)
@@ -160,7 +160,7 @@ public class UI_HiderLives : MonoBehaviour
     // The most respawns the indicator can show.
     private static string MaxLabel()
     {
-        return 10.ToString();
+        return WatchoutPlayerNet.MaxHiderRespawns.ToString();
     }
 
     /// <summary>
