@@ -386,18 +386,18 @@ public class WatchoutWeapon : WatchoutItem
 		{
 			return;
 		}
-		WatchoutPlayerBase hit_player = other.GetComponentInParent<WatchoutPlayerBase>();
-		if (hit_player == null || hit_player == user || hit_player.IsDead)
+		WatchoutPlayerBase hitPlayer = other.GetComponentInParent<WatchoutPlayerBase>();
+		if (hitPlayer == null || hitPlayer == user || hitPlayer.IsDead)
 		{
 			return;
 		}
 		// Every pairing other than hunter on hider is ignored, including hider shots and
 		// hunter-on-hunter.
-		if (!(user is WatchoutPlayerHunter) || !(hit_player is WatchoutPlayerHider))
+		if (!(user is WatchoutPlayerHunter) || !(hitPlayer is WatchoutPlayerHider))
 		{
 			return;
 		}
-		hit_player.Hurt(damage, user);
+		hitPlayer.Hurt(damage, user);
 	}
 
 	private void FlashMuzzleLight()
