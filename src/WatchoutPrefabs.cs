@@ -4,7 +4,7 @@ using UnityEngine;
 public class WatchoutPrefabs : ScriptableObject
 {
     /// <summary>
-    /// Prefab references per role; the shown code never instantiates them.
+    /// Prefab references per role; WatchoutPlayerNet instantiates one per player.
     /// </summary>
     public GameObject hunter;
     public GameObject hider;
